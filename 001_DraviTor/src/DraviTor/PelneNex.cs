@@ -1,0 +1,9 @@
+using System.Text;
+
+namespace DraviTor
+{
+    public class PelneNex
+    {
+        private StringBuilder _msg = new StringBuilder();
+    }
+}
