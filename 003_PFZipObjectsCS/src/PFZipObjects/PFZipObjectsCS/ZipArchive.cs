@@ -338,8 +338,8 @@ namespace PFFileSystemObjects
             
             try
             {
-                if (!path.EndsWith("\\"))
-                    path += "\\";  // ensure a trailing backslash
+                if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    path += Path.DirectorySeparatorChar;  // ensure a trailing backslash
 
                 string[] fileNames = Directory.GetFiles(path);
 
@@ -846,8 +846,8 @@ namespace PFFileSystemObjects
 
             if (sourcePath.Length > 0)
             {
-                if (!diagPath.EndsWith("\\"))
-                    diagPath += "\\";  // ensure a trailing backslash
+                if (!diagPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    diagPath += Path.DirectorySeparatorChar;  // ensure a trailing backslash
 
                 diagPaths = diagPath.Split(Path.DirectorySeparatorChar);
                 rCount = diagPaths.Length;
