@@ -16,7 +16,7 @@ namespace System.Data.SqlServerCe
 {
     public enum ResultSetOptions
     {
-        Scrollable = 2
+        Scrollable
     }
 
     public class SqlCeException : DbException
@@ -300,10 +300,9 @@ namespace System.Data.SqlServerCe
         #region Schema
         public override Type GetFieldType(int ordinal)
         {
-            string declared = _rdr.GetDataTypeName(ordinal);
-            int paren = declared.IndexOf('(');
+            // the declared type comes without its length
             Type type;
-            return _types.TryGetValue((paren < 0 ? declared : declared.Substring(0, paren)).Trim(), out type) ? type : _rdr.GetFieldType(ordinal);
+            return _types.TryGetValue(_rdr.GetDataTypeName(ordinal), out type) ? type : _rdr.GetFieldType(ordinal);
         }
 
         public override DataTable GetSchemaTable()
