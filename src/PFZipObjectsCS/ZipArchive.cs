@@ -39,11 +39,7 @@ namespace PFFileSystemObjects
         
         public int Count
         {
-            get
-            {
-                C1.C1Zip.C1ZipEntryCollection entries = _zip.Entries;
-                return entries.Count;
-            }
+            get { return _zip.Entries.Count; }
         }
 
         public string[] Entries
@@ -339,7 +335,7 @@ namespace PFFileSystemObjects
             try
             {
                 if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                    path += Path.DirectorySeparatorChar;  // ensure a trailing backslash
+                    path += Path.DirectorySeparatorChar;  // ensure a trailing separator
 
                 string[] fileNames = Directory.GetFiles(path);
 
@@ -565,11 +561,8 @@ namespace PFFileSystemObjects
                     {
                         if (_zip.Entries.Contains(entryNames[k])) // Check if the archive contains the specified entry name
                         {
-                            if (_zip.Entries.Contains(entryNames[k]))
-                            {
-                                _zip.Entries.Extract(entryNames[k]);  // extract with path
-                                rCount++;
-                            }
+                            _zip.Entries.Extract(entryNames[k]);  // extract with path
+                            rCount++;
                         }
                     }
                 }
@@ -598,12 +591,9 @@ namespace PFFileSystemObjects
                     {
                         if (_zip.Entries.Contains(entryNames[k]))  // Check if the archive contains the specified entry name
                         {
-                            if (_zip.Entries.Contains(entryNames[k]))
-                            {
-                                fname = GetDestinationFileName(destinationFolder, entryNames[k]);   // destination file = destinationFolder\sub-folder\filename.ext
-                                _zip.Entries.Extract(entryNames[k], fname);   // extract with filepath
-                                rCount++;
-                            }
+                            fname = GetDestinationFileName(destinationFolder, entryNames[k]);   // destination file = destinationFolder\sub-folder\filename.ext
+                            _zip.Entries.Extract(entryNames[k], fname);   // extract with filepath
+                            rCount++;
                         }
                     }
                 }
@@ -841,27 +831,27 @@ namespace PFFileSystemObjects
         public static int GetNumberOfPathLevels(string sourcePath)
         {
             int rCount = 0;
-            string[] diagPaths = null;
-            string diagPath = sourcePath;
+            string[] pathParts = null;
+            string path = sourcePath;
 
             if (sourcePath.Length > 0)
             {
-                if (!diagPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                    diagPath += Path.DirectorySeparatorChar;  // ensure a trailing backslash
+                if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    path += Path.DirectorySeparatorChar;  // ensure a trailing separator
 
-                diagPaths = diagPath.Split(Path.DirectorySeparatorChar);
-                rCount = diagPaths.Length;
+                pathParts = path.Split(Path.DirectorySeparatorChar);
+                rCount = pathParts.Length;
 
                 if (rCount > 0)
                 {
-                    if (diagPaths[0].StartsWith(@"\\"))  // It's a UNC path       
+                    if (pathParts[0].StartsWith(@"\\"))  // It's a UNC path       
                         rCount--;  // subtract the first element of the UNC Server name          
 
-                    for (int k = 0; k < diagPaths.Length; k++)
+                    for (int k = 0; k < pathParts.Length; k++)
                     {
-                        if (diagPaths[k].Contains(":"))
+                        if (pathParts[k].Contains(":"))
                             rCount--;   // discard a device spec
-                        if (diagPaths[k].Trim().Length == 0)
+                        if (pathParts[k].Trim().Length == 0)
                             rCount--;   // discard a null folder name
                     }
                 }
