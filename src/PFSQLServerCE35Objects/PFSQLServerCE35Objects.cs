@@ -164,7 +164,7 @@ namespace PFSQLServerCE35Objects
         {
             get 
             {
-                return (_conn as DbConnection);
+                return _conn;
             }
         }
         #endregion
@@ -174,7 +174,7 @@ namespace PFSQLServerCE35Objects
         {
             get 
             {
-                return (_cmd as DbCommand);
+                return _cmd;
             }
         }
         #endregion
@@ -331,8 +331,7 @@ namespace PFSQLServerCE35Objects
         {
             get
             {
-                string result = _connectionString;
-                return result;
+                return _connectionString;
             }
 
             set
@@ -393,7 +392,6 @@ namespace PFSQLServerCE35Objects
                 pps.Delimiters = ";";
                 pps.StringToParse = _connectionString.Trim();
 
-                kvp = new PFParseString.PFKeyValuePair();
                 kvp = pps.GetFirstKeyValue();
 
                 while (kvp.Key != String.Empty)
@@ -444,7 +442,6 @@ namespace PFSQLServerCE35Objects
                         str = String.Empty;
                     }
 
-                    kvp = new PFParseString.PFKeyValuePair();
                     kvp = pps.GetNextKeyValue();
                 }
             }
@@ -552,8 +549,7 @@ namespace PFSQLServerCE35Objects
                 pps.Delimiters = ";";
                 pps.StringToParse = _connectionString.Trim();
 
-                PFParseString.PFKeyValuePair kvp = new PFParseString.PFKeyValuePair();
-                kvp = pps.GetFirstKeyValue();
+                PFParseString.PFKeyValuePair kvp = pps.GetFirstKeyValue();
 
                 while (kvp.Key != String.Empty)
                 {
